@@ -1,0 +1,61 @@
+#define TRACE
+
+using System;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+
+namespace DemoVelviVikCTL04_KT02
+{
+    [ComVisible(true)]
+
+    public class Class1
+    { 
+
+        public ObjectX3 obj;
+        public void Init()
+        {
+            obj = new ObjectX3();
+        }
+
+        public Boolean Connect(string IP)
+        {
+            if (obj == null)
+            {
+                obj = new ObjectX3();
+            }
+
+            obj.IP = IP;
+            if (obj.Connect())
+            {
+                return true;
+            }
+            else
+            {
+                return false;
+            }
+        }
+        public Boolean ConnectMonitor(string IP)
+        {
+            obj.IP = IP;
+            if (obj.ConnectMonitor())
+            {
+                return true;
+            }
+            else
+            {
+                return false;
+            }
+        }
+        public Boolean Disconnect(string IP)
+        {
+            return true;
+        }
+        public Boolean TUnlock()
+        {
+            return true;
+        }
+
+
+    }
+}
