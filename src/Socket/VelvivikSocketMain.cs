@@ -1,5 +1,4 @@
 using System;
-using Events;
 
 namespace DemoVelviVikCTL04_KT02 {
     public class SocketMainReceiveEventArgs : EventArgs {

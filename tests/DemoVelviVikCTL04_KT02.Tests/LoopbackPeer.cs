@@ -1,0 +1,45 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using DemoVelviVikCTL04_KT02;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DemoVelviVikCTL04_KT02.Tests
+{
+    /// <summary>
+    /// The controller's end of one TCP channel, on 127.0.0.1, for a VelvivikSocket under test.
+    /// </summary>
+    public sealed class LoopbackPeer : IDisposable
+    {
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly Socket client;
+
+        public LoopbackPeer(VelvivikSocket socket)
+        {
+            listener.Start();
+            socket.Connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            client = listener.AcceptSocket();
+            client.ReceiveTimeout = 5000;
+        }
+
+        public void Send(ControllerMessage message)
+        {
+            client.Send(message.GetMessageBuffer());
+        }
+
+        public byte[] Receive()
+        {
+            byte[] buffer = new byte[1024];
+            int count = client.Receive(buffer);
+            Array.Resize(ref buffer, count);
+            return buffer;
+        }
+
+        public void Dispose()
+        {
+            client.Close();
+            listener.Stop();
+        }
+    }
+}
