@@ -49,11 +49,11 @@ namespace DemoVelviVikCTL04_KT02
         }
         public Boolean Disconnect(string IP)
         {
-            return true;
+            return obj.Velvivik_Disconnect();
         }
         public Boolean TUnlock()
         {
-            return true;
+            return obj.Velvivik_Unlock(0);
         }
 
 

@@ -379,6 +379,8 @@ namespace DemoVelviVikCTL04_KT02
         public byte LeftTime = 8;
         public byte RightTime = 8;
         public byte lastError = 0xff;
+        string firmwareVersion = "";
+        ManualResetEvent firmwareReceived = new ManualResetEvent(false);
         List<byte> _ReceivedMessageData = new List<byte>();
         public string lettore1As = "IN";
         public string lettore2As = "OUT";
@@ -757,6 +759,9 @@ namespace DemoVelviVikCTL04_KT02
                 case Facility.SERVICE:
                     OnReceiveServiceMessage(message);
                     break;
+                case Facility.DIAGNOSTIC:
+                    OnReceiveDiagnosticMessage(message);
+                    break;
             }
 
             return true;
@@ -775,6 +780,14 @@ namespace DemoVelviVikCTL04_KT02
             if (response != 0)
             {
                 lastError = response;
+            }
+        }
+        private void OnReceiveDiagnosticMessage(ControllerMessage message)
+        {
+            if (message.Code == Code.SET_FACTORY_CONFIG)
+            {
+                firmwareVersion = message.Data[6] + "." + message.Data[5] + "." + message.Data[4] + "." + message.Data[3];
+                firmwareReceived.Set();
             }
         }
         private bool OnReceiveServiceMessage(ControllerMessage message)
@@ -1316,16 +1329,19 @@ namespace DemoVelviVikCTL04_KT02
 
             if (_ReceiverMessageSize == 0)
             {
-                if (size < 8) return;
+                if (_ReceivedMessageData.Count < 16) return;
 
                 int recv_size = (_ReceivedMessageData[7] << 8) + _ReceivedMessageData[6];
-                _ReceiverMessageSize = 8 + recv_size;
+                _ReceiverMessageSize = 16 + recv_size;
             }
 
             if (_ReceivedMessageData.Count < _ReceiverMessageSize) return;
 
             ControllerMessage message = new ControllerMessage();
-            message.PutMessageBuffer(_ReceivedMessageData.ToArray());
+            List<byte> compact = _ReceivedMessageData.GetRange(0, 6);
+            compact.AddRange(_ReceivedMessageData.GetRange(8, 2));
+            compact.AddRange(_ReceivedMessageData.GetRange(16, _ReceiverMessageSize - 16));
+            message.PutMessageBuffer(compact.ToArray());
 
             _ReceivedMessageData.RemoveRange(0, _ReceiverMessageSize);
             _ReceiverMessageSize = 0;
@@ -1337,7 +1353,8 @@ namespace DemoVelviVikCTL04_KT02
         }
         protected virtual void OnReceiveMessage(ControllerMessage message, System.Net.EndPoint endpoint)
         {
-
+            message.remotendpoint = (IPEndPoint)endpoint;
+            OnReceiveMessageFromController(message);
         }
 
         public void RipristinaMonitor()
@@ -1414,6 +1431,17 @@ namespace DemoVelviVikCTL04_KT02
 
             ControllerMessage messageToSend = new ControllerMessage();
             messageToSend.Facility = Facility.DIAGNOSTIC;
+            messageToSend.Code = Code.SET_FACTORY_CONFIG;
+            messageToSend.Data.Add(0x20);
+            messageToSend.Data.Add(0);
+            messageToSend.Data.Add(0);
+            messageToSend.Data.Add(0);
+
+            firmwareReceived.Reset();
+            if (SendMessageToController(messageToSend) && firmwareReceived.WaitOne(2000))
+            {
+                s = firmwareVersion;
+            }
 
             return s;
         }

@@ -30,7 +30,6 @@ namespace DemoVelviVikCTL04_KT02 {
         /// </summary>
         public void Close() {
             if (FSocket != null) {
-                FSocket.Shutdown(SocketShutdown.Both);
                 FSocket.Close();
                 FSocket = null;
             }
@@ -52,7 +51,7 @@ namespace DemoVelviVikCTL04_KT02 {
                 IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, RemoteEndPoint.Port);
                 FSocket.Receive(ABuffer);
             } catch (SocketException e) {
-                if (e.ErrorCode == 10060) {
+                if (e.SocketErrorCode == SocketError.TimedOut) {
                     throw new TimeoutException();
                 }
             }
