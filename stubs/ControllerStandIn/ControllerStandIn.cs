@@ -110,7 +110,7 @@ namespace DemoVelviVikCTL04_KT02
             return (port + " " + arrow + " " + message.Signature + " " + message.Facility + " " + message.Code + " " + Convert.ToHexString(message.Data.ToArray())).TrimEnd();
         }
 
-        private static ControllerMessage Message(Signature signature, Facility facility, Code code, int sessionId, params byte[] data)
+        public static ControllerMessage Message(Signature signature, Facility facility, Code code, int sessionId, params byte[] data)
         {
             ControllerMessage message = new ControllerMessage();
             message.Signature = signature;
@@ -140,8 +140,9 @@ namespace DemoVelviVikCTL04_KT02
                     answer.MAC = MAC;
                     answer.VelvivikModelType = ModelType.CTL04_Turnstile2018;
                     answer.ReaderCount = 2;
-                    udp.Send(answer.ToByte(), answer.Length, from);
-                    Log(Sent, "18900 -> " + Convert.ToHexString(answer.ToByte()));
+                    byte[] bytes = answer.ToByte();
+                    udp.Send(bytes, bytes.Length, from);
+                    Log(Sent, "18900 -> " + Convert.ToHexString(bytes));
                 }
             }
             catch (Exception) { }
