@@ -814,13 +814,16 @@ namespace DemoVelviVikCTL04_KT02
                     if (FSocket != null)
                     {
                         // Disconnect
-                        if (FSocket.Connected)
+                        Socket socket = FSocket;
+                        FSocket = null;
+                        if (socket.Connected)
                         {
-                            FSocket.Shutdown(SocketShutdown.Both);
+                            socket.Shutdown(SocketShutdown.Both);
+                            socket.Close();
                         }
                         else
                         {
-                            FSocket.Close();
+                            socket.Close();
                         }
                         connected = false;
                         Logger("Main disconnesso;IP: " + this.IP);
@@ -950,7 +953,7 @@ namespace DemoVelviVikCTL04_KT02
                 {
                     FSocket.SendTimeout = 2000;
                     FSocket.ReceiveTimeout = 2000;
-                    FSocket.BeginReceive(this.buffer, 0, BUFFER_SIZE, System.Net.Sockets.SocketFlags.None, new AsyncCallback(ReadCallback), 0);
+                    FSocket.BeginReceive(this.buffer, 0, BUFFER_SIZE, System.Net.Sockets.SocketFlags.None, new AsyncCallback(ReadCallback), FSocket);
 
                     OnConnectionOK();
                     connected = true;
@@ -1249,7 +1252,7 @@ namespace DemoVelviVikCTL04_KT02
         {
             try
             {
-                if (FSocket == null)
+                if (FSocket == null || ar.AsyncState != FSocket)
                 {
                     OnDisconnect(System.Net.Sockets.SocketError.Success);
                     return;

@@ -67,7 +67,7 @@ namespace DemoVelviVikCTL04_KT02 {
                 FSocket.SendTimeout = 1000;
                 FSocket.ReceiveTimeout = 1000;
 
-                FSocket.BeginReceive(buffer, 0, BUFFER_SIZE, SocketFlags.None, ReadCallback, 0);
+                FSocket.BeginReceive(buffer, 0, BUFFER_SIZE, SocketFlags.None, ReadCallback, FSocket);
 
                 if (SocketConnect != null) {
                     SocketConnect(this, new SocketStatusEventArgs(SocketError.Success));
@@ -175,7 +175,7 @@ namespace DemoVelviVikCTL04_KT02 {
             try {
                 mux.WaitOne();
 
-                if (FSocket == null) {
+                if (FSocket == null || ar.AsyncState != FSocket) {
                     OnDisconnect(SocketError.Success);
                     return;
                 }

@@ -80,6 +80,17 @@ namespace DemoVelviVikCTL04_KT02.Tests
             WaitFor(() => standIn.Received.Any(l => l.StartsWith("18902 <- Call UDP CNFG_STARTS_SESSION ") && l.Substring(l.LastIndexOf(' ') + 9, 6) == date));
         }
 
+        [Fact]
+        public void ConnectAgainReopensEveryChannel()
+        {
+            for (int round = 1; round <= 5; round++)
+            {
+                Assert.True(obj.Velvivik_Connect("127.0.0.1"));
+                WaitFor(() => standIn.Received.Count(l => l.StartsWith("18904 <- Call")) == round && standIn.Received.Count(l => l.StartsWith("18905 <- Call")) == round);
+                Assert.Equal(standIn.FirmwareVersion, obj.ReadFirmwareVersion());
+            }
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
