@@ -819,12 +819,8 @@ namespace DemoVelviVikCTL04_KT02
                         if (socket.Connected)
                         {
                             socket.Shutdown(SocketShutdown.Both);
-                            socket.Close();
                         }
-                        else
-                        {
-                            socket.Close();
-                        }
+                        socket.Close();
                         connected = false;
                         Logger("Main disconnesso;IP: " + this.IP);
 
