@@ -1382,7 +1382,7 @@ namespace DemoVelviVikCTL04_KT02
             message.Data.Add((byte)dtx.Second);
             message.Data.Add((byte)dtx.Minute);
             message.Data.Add((byte)dtx.Hour);
-            message.Data.Add((byte)dtx.DayOfWeek);
+            message.Data.Add((byte)(dtx.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)dtx.DayOfWeek));
             message.Data.Add((byte)dtx.Day);
             message.Data.Add((byte)dtx.Month);
             message.Data.Add((byte)(dtx.Year % 100));

@@ -231,6 +231,7 @@ namespace DemoVelviVikCTL04_KT02 {
 
         private void ParseReceive(byte[] ACtrlData, int size, EndPoint endpoint) {
             List<byte> inBuffer = new List<byte>();
+            int WireSize = size;
             if (_ReceiverMessageSize == 0) {
                 try {
                     if (aCryptKey == null) {
@@ -248,6 +249,7 @@ namespace DemoVelviVikCTL04_KT02 {
                         }
                         int DataSize = ((ACtrlData[9] << 8) + (ACtrlData[8]));
                         _ReceiverMessageSize = 8 + DataSize;
+                        WireSize = 16 + ((ACtrlData[7] << 8) + (ACtrlData[6]));
                     } else {
                         if (size < 16)
                             return; //Не станем навязывать 16 байт---но лучше бы было иметь полную инфу о сообщении.
@@ -306,6 +308,7 @@ namespace DemoVelviVikCTL04_KT02 {
                             inBuffer.Add(uncryptMessage[i]);
                         }
                         _ReceiverMessageSize = 8 + DataLength;
+                        WireSize = 16 + CryptLength;
                     }
                 } catch (Exception ex) {
                     Trace.Write(ex.Message);
@@ -326,8 +329,10 @@ namespace DemoVelviVikCTL04_KT02 {
             _ReceiverMessageSize = 0;
             OnReceiveMessage(message);
 
-            if (inBuffer.Count != 0) {
-                ParseReceive(null, 0, endpoint);
+            if (size > WireSize) {
+                byte[] rest = new byte[size - WireSize];
+                Array.Copy(ACtrlData, WireSize, rest, 0, rest.Length);
+                ParseReceive(rest, rest.Length, endpoint);
             }
         }
 

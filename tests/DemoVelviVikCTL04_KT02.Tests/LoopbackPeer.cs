@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using DemoVelviVikCTL04_KT02;
@@ -23,9 +24,9 @@ namespace DemoVelviVikCTL04_KT02.Tests
             client.ReceiveTimeout = 5000;
         }
 
-        public void Send(ControllerMessage message)
+        public void Send(params ControllerMessage[] messages)
         {
-            client.Send(message.GetMessageBuffer());
+            client.Send(messages.SelectMany(message => message.GetMessageBuffer()).ToArray());
         }
 
         public byte[] Receive()

@@ -205,11 +205,11 @@ namespace DemoVelviVikCTL04_KT02.Tests
         {
             Assert.True(obj.Velvivik_Connect("127.0.0.1"));
 
-            obj.SetDateTime(new DateTime(2026, 12, 10, 13, 45, 30));
+            obj.SetDateTime(new DateTime(2026, 12, 13, 13, 45, 30));
             obj.ActivateRelay(3, 5);
             obj.SetRelayForManualUse();
 
-            WaitFor(() => StandInGot("18902 <- Call CONTROL CNFG_READERS 1E2D0D040A0C1A")
+            WaitFor(() => StandInGot("18902 <- Call CONTROL CNFG_READERS 1E2D0D070D0C1A")
                 && StandInGot("18902 <- Call CONTROL SET_FACTORY_CONFIG 030105")
                 && StandInGot("18902 <- Call UDP SET_FACTORY_CONFIG 030100000000000000")
                 && StandInGot("18902 <- Call UDP SET_FACTORY_CONFIG 040100000000000000"));
