@@ -37,6 +37,11 @@ namespace DemoVelviVikCTL04_KT02
         }
         public Boolean ConnectMonitor(string IP)
         {
+            if (obj == null)
+            {
+                obj = new ObjectX3();
+            }
+
             obj.IP = IP;
             if (obj.ConnectMonitor())
             {
@@ -49,11 +54,11 @@ namespace DemoVelviVikCTL04_KT02
         }
         public Boolean Disconnect(string IP)
         {
-            return obj.Velvivik_Disconnect();
+            return obj != null && obj.Velvivik_Disconnect();
         }
         public Boolean TUnlock()
         {
-            return obj.Velvivik_Unlock(0);
+            return obj != null && obj.Velvivik_Unlock(0);
         }
 
 

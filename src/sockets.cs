@@ -96,6 +96,8 @@ namespace DemoVelviVikCTL04_KT02
                         case XmlNodeType.Element:
                             if (reader.Name == "Record")
                             {
+                                code = mask = type = parser = 0;
+                                text = "";
                                 if (reader.HasAttributes)
                                 {
                                     reader.MoveToFirstAttribute();

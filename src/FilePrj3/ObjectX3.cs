@@ -50,7 +50,7 @@ namespace DemoVelviVikCTL04_KT02
                 string docPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
                 string pathStore = docPath + "/Velvivik.log";
 
-                string txt = String.Format("{0:yyyy-MM-dd hh.mm.ss}", DateTime.Now) + " - " + msg +
+                string txt = String.Format("{0:yyyy-MM-dd HH.mm.ss}", DateTime.Now) + " - " + msg +
                 Environment.NewLine;
 
                 File.AppendAllText(pathStore, txt);
@@ -154,19 +154,21 @@ namespace DemoVelviVikCTL04_KT02
         }
         public bool Velvivik_RegisterCard(string cardNum)
         {
+            bool sent;
             if (useOldProtocol)
-                AddIdentifiersPre2018(Convert.ToInt64(cardNum));
+                sent = AddIdentifiersPre2018(Convert.ToInt64(cardNum));
             else
-                AddIdentifiers(Convert.ToInt64(cardNum));
-            return true;
+                sent = AddIdentifiers(Convert.ToInt64(cardNum));
+            return sent;
         }
         public bool Velvivik_UnregisterCard(string cardNum)
         {
+            bool sent;
             if (useOldProtocol)
-                DeleteIdentifiersPre2018(Convert.ToInt64(cardNum));
+                sent = DeleteIdentifiersPre2018(Convert.ToInt64(cardNum));
             else
-                DeleteIdentifiers(Convert.ToInt64(cardNum));
-            return true;
+                sent = DeleteIdentifiers(Convert.ToInt64(cardNum));
+            return sent;
         }
 
         public bool Velvivik_Connect(string IPText)
@@ -178,6 +180,7 @@ namespace DemoVelviVikCTL04_KT02
             {
                 IP = address.ToString();
 
+                EventoKeepAlive -= new DelegatoKeepAlive(obj_KeepAlive);
                 EventoKeepAlive += new DelegatoKeepAlive(obj_KeepAlive);  
             }
             else
@@ -205,16 +208,19 @@ namespace DemoVelviVikCTL04_KT02
                 {
                     if (ConnectVerification())
                     {
+                        EventoVerification -= new DelegatoEventoVerification(obj_EventoVerification);
                         EventoVerification += new DelegatoEventoVerification(obj_EventoVerification);       
                     }
 
                     if (ConnectRegistration())
                     {
+                        EventoRegistration -= new DelegatoEventoRegistration(obj_EventoRegistration);
                         EventoRegistration += new DelegatoEventoRegistration(obj_EventoRegistration);       
                     }
 
                     if (ConnectIndication())
                     {
+                        EventoIdentification -= new DelegatoEventoIdentification(obj_EventoIdentification);
                         EventoIdentification += new DelegatoEventoIdentification(obj_EventoIdentification);
                     }
 
@@ -818,7 +824,12 @@ namespace DemoVelviVikCTL04_KT02
                         FSocket = null;
                         if (socket.Connected)
                         {
-                            socket.Shutdown(SocketShutdown.Both);
+                            try
+                            {
+                                socket.Shutdown(SocketShutdown.Both);
+                            }
+                            catch (SocketException)
+                            { }
                         }
                         socket.Close();
                         connected = false;
@@ -961,6 +972,7 @@ namespace DemoVelviVikCTL04_KT02
             catch (Exception ex)
             {
                 Logger("Ecc. Main conn;IP= " + this.IP + " " + ex.ToString());
+                if (FSocket != null) FSocket.Close();
             }
 
             return false;
@@ -1284,6 +1296,7 @@ namespace DemoVelviVikCTL04_KT02
                         FSocket.Shutdown(SocketShutdown.Both);
                         FSocket.Close();
                         FSocket = null;
+                        connected = false;
                     }
                 }
                 catch (SocketException se)
@@ -1293,8 +1306,9 @@ namespace DemoVelviVikCTL04_KT02
                     if ((FSocket != null) && (FSocket.Connected))
                     {
                         FSocket.Shutdown(SocketShutdown.Both);
-                        FSocket.Close();
                     }
+                    if (FSocket != null) FSocket.Close();
+                    connected = false;
                 }
                 catch (ObjectDisposedException ode)
                 {
@@ -1452,7 +1466,7 @@ namespace DemoVelviVikCTL04_KT02
         { 
             AddIdentifiers( Convert.ToInt64(serial_dec) );
         }
-        public void AddIdentifiers(Int64 serial_dec)
+        public bool AddIdentifiers(Int64 serial_dec)
         {
             Logger("Register card (new protocol): " + serial_dec.ToString());
 
@@ -1489,14 +1503,14 @@ namespace DemoVelviVikCTL04_KT02
                 message.Data.Add(0);
             }
 
-            SendMessageToController(message);
+            return SendMessageToController(message);
         }
 
         /// <summary>
         /// Gestisce le carte per i terminali precedenti al 
         /// 2018 quando cambianoi il protocollo
         /// </summary>
-        public void AddIdentifiersPre2018(Int64 card)
+        public bool AddIdentifiersPre2018(Int64 card)
         {
             Logger("Register card (old protocol): " + card.ToString());
 
@@ -1522,7 +1536,7 @@ namespace DemoVelviVikCTL04_KT02
             message.Data.Add(0x00);
             message.Data.Add(0x00);
 
-            SendMessageToController(message);
+            return SendMessageToController(message);
         }
         public void AddIdentifiersPre2018(string serial_dec)
         {
@@ -1533,7 +1547,7 @@ namespace DemoVelviVikCTL04_KT02
         {
             DeleteIdentifiers( Convert.ToInt64(serial_dec) ); 
         }
-        public void DeleteIdentifiers(Int64 serial_dec)
+        public bool DeleteIdentifiers(Int64 serial_dec)
         {
             Logger("Un-Register card (new protocol): " + serial_dec.ToString());
 
@@ -1549,10 +1563,10 @@ namespace DemoVelviVikCTL04_KT02
             message.Data.Add((byte)(serial_dec >> 48 & 0xff));
             message.Data.Add((byte)(serial_dec >> 56 & 0xff));
 
-            SendMessageToController(message);           
+            return SendMessageToController(message);           
         }
 
-        public void DeleteIdentifiersPre2018(Int64 card)
+        public bool DeleteIdentifiersPre2018(Int64 card)
         {
             Logger("Un-Register card (old protocol): " + card.ToString());
 
@@ -1569,7 +1583,7 @@ namespace DemoVelviVikCTL04_KT02
             message.Data.Add((byte)((card >> 48) & 0xff));
             message.Data.Add((byte)((card >> 56) & 0xff));
 
-            SendMessageToController(message);     
+            return SendMessageToController(message);     
         }
         public void DeleteIdentifiersPre2018(string serial_dec)
         {

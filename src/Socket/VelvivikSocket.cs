@@ -48,6 +48,7 @@ namespace DemoVelviVikCTL04_KT02 {
 
         private byte[] buffer = new byte[BUFFER_SIZE];
         private int _ReceiverMessageSize = 0;
+        private List<byte> _ReceivedMessageData = new List<byte>();
 
         public byte[] aCryptKey = null;
         private AesCryptoServiceProvider aesProvider;
@@ -103,7 +104,7 @@ namespace DemoVelviVikCTL04_KT02 {
                
                 return error == SocketError.Success;
             } catch {
-                return (uint)error != 0;
+                return false;
             } finally {
                 mux.ReleaseMutex();
             }
@@ -116,6 +117,7 @@ namespace DemoVelviVikCTL04_KT02 {
                     if (FSocket == null) {
                         FSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     }
+                    _ReceivedMessageData.Clear();
                     FSocket.BeginConnect(AIPAddress, APort, ConnectCallback, 0);
                     return true;
                 } catch (Exception ex) {
@@ -163,6 +165,7 @@ namespace DemoVelviVikCTL04_KT02 {
                 } catch (SocketException ex) {
                     OnDisconnect(ex.SocketErrorCode);
 
+                    if (FSocket != null) { FSocket.Close(); }
                     FSocket = null;
                 }
             } finally {
@@ -189,11 +192,11 @@ namespace DemoVelviVikCTL04_KT02 {
                         }
                         ParseReceive(recv, count, FSocket.RemoteEndPoint);
 
-                        int PortNumber = ((IPEndPoint)FSocket.RemoteEndPoint).Port;
-
                         if (FSocket == null) {
                             return;
                         }
+
+                        int PortNumber = ((IPEndPoint)FSocket.RemoteEndPoint).Port;
 
                         FSocket.BeginReceive(buffer, 0, BUFFER_SIZE, SocketFlags.None, ReadCallback, FSocket);
                     } else {
@@ -206,8 +209,8 @@ namespace DemoVelviVikCTL04_KT02 {
 
                     if (FSocket != null && FSocket.Connected) {
                         FSocket.Shutdown(SocketShutdown.Both);
-                        FSocket.Close();
                     }
+                    if (FSocket != null) { FSocket.Close(); }
 
                     FSocket = null;
                 } catch (ObjectDisposedException ex) {
@@ -230,13 +233,18 @@ namespace DemoVelviVikCTL04_KT02 {
 
 
         private void ParseReceive(byte[] ACtrlData, int size, EndPoint endpoint) {
+            // the bytes kept from the last read, that did not hold a whole message, come first
+            _ReceivedMessageData.AddRange(ACtrlData);
+            ACtrlData = _ReceivedMessageData.ToArray();
+            size = ACtrlData.Length;
+            _ReceivedMessageData.Clear();
             List<byte> inBuffer = new List<byte>();
             int WireSize = size;
             if (_ReceiverMessageSize == 0) {
                 try {
                     if (aCryptKey == null) {
                         if (size < 16)
-                            return; //Не станем навязывать 16 байт---но лучше бы было иметь полную инфу о сообщении.
+                            { _ReceivedMessageData.AddRange(ACtrlData); return; } //Не станем навязывать 16 байт---но лучше бы было иметь полную инфу о сообщении.
 
                         for (int i = 0; i < 6; i++) {
                             inBuffer.Add(ACtrlData[i]);
@@ -252,7 +260,7 @@ namespace DemoVelviVikCTL04_KT02 {
                         WireSize = 16 + ((ACtrlData[7] << 8) + (ACtrlData[6]));
                     } else {
                         if (size < 16)
-                            return; //Не станем навязывать 16 байт---но лучше бы было иметь полную инфу о сообщении.
+                            { _ReceivedMessageData.AddRange(ACtrlData); return; } //Не станем навязывать 16 байт---но лучше бы было иметь полную инфу о сообщении.
 
                         byte[] aIV = null;
                         byte[] cryptStart = new byte[16]; //Crypt byte array. First block, message information, HEAD
@@ -282,6 +290,7 @@ namespace DemoVelviVikCTL04_KT02 {
                         messageHead[7] = uncryptStart[9];
                         int CryptLength = uncryptStart[6] + (uncryptStart[7] << 8);
                         int DataLength = uncryptStart[8] + (uncryptStart[9] << 8);
+                        if (size < 16 + CryptLength) { _ReceivedMessageData.AddRange(ACtrlData); return; }
 
                         byte[] uncryptBody = new byte[CryptLength];
                         if (CryptLength > 0)
@@ -313,9 +322,15 @@ namespace DemoVelviVikCTL04_KT02 {
                 } catch (Exception ex) {
                     Trace.Write(ex.Message);
                     string Mes = ex.Message;
+                    return;
                 }
             }
 
+            if (size < WireSize) {
+                _ReceiverMessageSize = 0;
+                _ReceivedMessageData.AddRange(ACtrlData);
+                return;
+            }
             if (inBuffer.Count < _ReceiverMessageSize) {
                 _ReceiverMessageSize = 0;
                 return;

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using DemoVelviVikCTL04_KT02;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -27,6 +28,20 @@ namespace DemoVelviVikCTL04_KT02.Tests
         public void Send(params ControllerMessage[] messages)
         {
             client.Send(messages.SelectMany(message => message.GetMessageBuffer()).ToArray());
+        }
+
+        /// <summary>
+        /// Sends the bytes in parts, cut at the offsets given, with a pause after each part.
+        /// </summary>
+        public void SendInParts(byte[] bytes, params int[] cuts)
+        {
+            int start = 0;
+            foreach (int end in cuts.Append(bytes.Length))
+            {
+                client.Send(bytes, start, end - start, SocketFlags.None);
+                start = end;
+                Thread.Sleep(200);
+            }
         }
 
         public byte[] Receive()

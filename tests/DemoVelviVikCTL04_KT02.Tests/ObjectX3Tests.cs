@@ -61,10 +61,11 @@ namespace DemoVelviVikCTL04_KT02.Tests
         public void DiscoveryFindsTheController()
         {
             List<VelvivikController> found = new List<VelvivikController>();
+            Configurator.Find(VelvivikControllerType.VelvivikPPKOPController, IPAddress.Loopback, c => found.Add(c), false);
             Configurator.Find(VelvivikControllerType.VelvivikCTL04AccessCtrl, IPAddress.Loopback, c => found.Add(c), false);
 
             VelvivikController controller = Assert.Single(found);
-            Assert.IsType<CL04_CL03>(controller);
+            Assert.IsType<CL04_CT01>(controller);
             Assert.Equal(IPAddress.Loopback, controller.IP);
             Assert.Equal(standIn.MAC, controller.MAC);
         }
@@ -97,6 +98,8 @@ namespace DemoVelviVikCTL04_KT02.Tests
         public void RegisterAndUnregisterCard(bool oldProtocol)
         {
             obj.useOldProtocol = oldProtocol;
+            Assert.False(obj.Velvivik_RegisterCard("1001"));
+            Assert.False(obj.Velvivik_UnregisterCard("1001"));
             Assert.True(obj.Velvivik_Connect("127.0.0.1"));
 
             Assert.True(obj.Velvivik_RegisterCard("1001"));
@@ -117,6 +120,23 @@ namespace DemoVelviVikCTL04_KT02.Tests
             WaitFor(() => StandInGot("18902 <- Call CONTROL CHANGE_CONFIG 010108")
                 && StandInGot("18902 <- Call CONTROL CHANGE_CONFIG 010008")
                 && StandInGot("18902 <- Call CONTROL CHANGE_CONFIG 020008"));
+        }
+
+        [Fact]
+        public void ControllerClosesTheConnectionThenConnectAgain()
+        {
+            ConnectAndWaitForChannels();
+            WaitFor(() => standIn.Connected(18902));
+
+            standIn.Stop();
+            WaitFor(() => !obj.Connected);
+            Assert.False(obj.Velvivik_Lock(0));
+
+            standIn.Start();
+            Assert.True(obj.Velvivik_Connect("127.0.0.1"));
+            WaitFor(() => standIn.Received.Count(l => l.StartsWith("18904 <- Call")) == 2 && standIn.Registered(18904));
+            standIn.Present(2002, 1);
+            Assert.Single(Collect(obj.Velvivik_GetIdentificationData, "[D]:2002 [S]:00000000000007D2 [V]:IN [R]:1 [I]:127.0.0.1"));
         }
 
         [Fact]
@@ -249,6 +269,17 @@ namespace DemoVelviVikCTL04_KT02.Tests
             WaitFor(() => StandInGot("18902 <- Call CONTROL CHANGE_CONFIG 010108") && StandInGot("18902 <- Call CONTROL CHANGE_CONFIG 020108"));
             Assert.True(wrapper.Disconnect("127.0.0.1"));
             Assert.False(wrapper.obj.Connected);
+        }
+
+        [Fact]
+        public void Class1BeforeInit()
+        {
+            Class1 wrapper = new Class1();
+
+            Assert.False(wrapper.TUnlock());
+            Assert.False(wrapper.Disconnect("127.0.0.1"));
+            Assert.True(wrapper.ConnectMonitor("127.0.0.1"));
+            WaitFor(() => standIn.Connected(18906));
         }
     }
 }

@@ -21,7 +21,12 @@ namespace DemoVelviVikCTL04_KT02 {
             FSocket.EnableBroadcast = true;
             FSocket.MulticastLoopback = false;
             FSocket.ExclusiveAddressUse = false;
-            FSocket.Bind(local);
+            try {
+                FSocket.Bind(local);
+            } catch {
+                FSocket.Close();
+                throw;
+            }
             RemoteEndPoint = target as IPEndPoint;
         }
 

@@ -127,7 +127,7 @@ namespace DemoVelviVikCTL04_KT02
                     LVelvivikController.CtrlModelType = ModelType.CTL04_LOCK2Sides_RS485;
                     break;
                 case ModelType.CTL04_Turnstile2018:
-                    LVelvivikController = new CL04_CL03();
+                    LVelvivikController = new CL04_CT01();
                     LVelvivikController.CtrlModelType = ModelType.CTL04_Turnstile2018;
                     VelvivikSocketJournal.OldParsing = false;
                     break;

@@ -44,6 +44,8 @@ namespace DemoVelviVikCTL04_KT02 {
 		/// <param name="ABroadCast">Широковещательный ли это запрос.</param>
 		public static void Find(VelvivikControllerType AControllerType, IPAddress NetInterfaceIP, OnFinded AddInList, Boolean ABroadCast){
 			VelvivikController LVelvivikController = GetVelvivikControllerOnType(AControllerType);
+			if (LVelvivikController == null)
+				return; // PPKOP and fire controllers: none of these is looked for
 		    if (ABroadCast){
 			    try
 			    {
