@@ -154,21 +154,17 @@ namespace DemoVelviVikCTL04_KT02
         }
         public bool Velvivik_RegisterCard(string cardNum)
         {
-            bool sent;
             if (useOldProtocol)
-                sent = AddIdentifiersPre2018(Convert.ToInt64(cardNum));
+                return AddIdentifiersPre2018(Convert.ToInt64(cardNum));
             else
-                sent = AddIdentifiers(Convert.ToInt64(cardNum));
-            return sent;
+                return AddIdentifiers(Convert.ToInt64(cardNum));
         }
         public bool Velvivik_UnregisterCard(string cardNum)
         {
-            bool sent;
             if (useOldProtocol)
-                sent = DeleteIdentifiersPre2018(Convert.ToInt64(cardNum));
+                return DeleteIdentifiersPre2018(Convert.ToInt64(cardNum));
             else
-                sent = DeleteIdentifiers(Convert.ToInt64(cardNum));
-            return sent;
+                return DeleteIdentifiers(Convert.ToInt64(cardNum));
         }
 
         public bool Velvivik_Connect(string IPText)

@@ -233,18 +233,17 @@ namespace DemoVelviVikCTL04_KT02 {
 
 
         private void ParseReceive(byte[] ACtrlData, int size, EndPoint endpoint) {
-            // the bytes kept from the last read, that did not hold a whole message, come first
+            // the bytes not yet used by a whole message are kept, and the new ones follow them
             _ReceivedMessageData.AddRange(ACtrlData);
             ACtrlData = _ReceivedMessageData.ToArray();
             size = ACtrlData.Length;
-            _ReceivedMessageData.Clear();
             List<byte> inBuffer = new List<byte>();
             int WireSize = size;
             if (_ReceiverMessageSize == 0) {
                 try {
                     if (aCryptKey == null) {
                         if (size < 16)
-                            { _ReceivedMessageData.AddRange(ACtrlData); return; } //Не станем навязывать 16 байт---но лучше бы было иметь полную инфу о сообщении.
+                            return; //Не станем навязывать 16 байт---но лучше бы было иметь полную инфу о сообщении.
 
                         for (int i = 0; i < 6; i++) {
                             inBuffer.Add(ACtrlData[i]);
@@ -260,7 +259,7 @@ namespace DemoVelviVikCTL04_KT02 {
                         WireSize = 16 + ((ACtrlData[7] << 8) + (ACtrlData[6]));
                     } else {
                         if (size < 16)
-                            { _ReceivedMessageData.AddRange(ACtrlData); return; } //Не станем навязывать 16 байт---но лучше бы было иметь полную инфу о сообщении.
+                            return; //Не станем навязывать 16 байт---но лучше бы было иметь полную инфу о сообщении.
 
                         byte[] aIV = null;
                         byte[] cryptStart = new byte[16]; //Crypt byte array. First block, message information, HEAD
@@ -290,7 +289,8 @@ namespace DemoVelviVikCTL04_KT02 {
                         messageHead[7] = uncryptStart[9];
                         int CryptLength = uncryptStart[6] + (uncryptStart[7] << 8);
                         int DataLength = uncryptStart[8] + (uncryptStart[9] << 8);
-                        if (size < 16 + CryptLength) { _ReceivedMessageData.AddRange(ACtrlData); return; }
+                        if (size < 16 + CryptLength)
+                            return;
 
                         byte[] uncryptBody = new byte[CryptLength];
                         if (CryptLength > 0)
@@ -322,15 +322,16 @@ namespace DemoVelviVikCTL04_KT02 {
                 } catch (Exception ex) {
                     Trace.Write(ex.Message);
                     string Mes = ex.Message;
+                    _ReceivedMessageData.Clear();
                     return;
                 }
             }
 
             if (size < WireSize) {
                 _ReceiverMessageSize = 0;
-                _ReceivedMessageData.AddRange(ACtrlData);
                 return;
             }
+            _ReceivedMessageData.Clear();
             if (inBuffer.Count < _ReceiverMessageSize) {
                 _ReceiverMessageSize = 0;
                 return;
