@@ -492,11 +492,11 @@ namespace DemoVelviVikCTL04_KT02
 
         public event DelegatoEventoVerification EventoVerification = null;
 
-        void VerificationSocket_SocketVerificationReceive(object sender, ReceiveVerificationnEventArgs e)
+        void VerificationSocket_SocketVerificationReceive(object sender, ReceiveVerificationEventArgs e)
         {
             ShowIdentifierFromVerifySocket(e);
         }
-        void ShowIdentifierFromVerifySocket(ReceiveVerificationnEventArgs VerifyInfo)
+        void ShowIdentifierFromVerifySocket(ReceiveVerificationEventArgs VerifyInfo)
         { 
             FVerifyRequestID = VerifyInfo.verification.requestId;
             FVerifyReaderNumber = VerifyInfo.verification.reader;

@@ -13,10 +13,10 @@ namespace DemoVelviVikCTL04_KT02 {
         public string lettore2As;
     }
 
-    public class ReceiveVerificationnEventArgs : EventArgs {
+    public class ReceiveVerificationEventArgs : EventArgs {
         public readonly VerificationData verification;
 
-        public ReceiveVerificationnEventArgs(VerificationData verification) {
+        public ReceiveVerificationEventArgs(VerificationData verification) {
             this.verification = verification;
         }
     }
@@ -37,7 +37,7 @@ namespace DemoVelviVikCTL04_KT02 {
                 verification.card = BitConverter.ToInt64(message.Data.ToArray(), 2);
                 verification.seriale = verification.card.ToString("X16");
                 verification.ip = message.remotendpoint.Address.ToString();
-                SocketVerificationReceive(this, new ReceiveVerificationnEventArgs(verification));
+                SocketVerificationReceive(this, new ReceiveVerificationEventArgs(verification));
             }
 
             base.OnReceiveMessage(message);
