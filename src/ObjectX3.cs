@@ -559,7 +559,7 @@ namespace DemoVelviVikCTL04_KT02
             {
 
                 ControllerMessage message = new ControllerMessage();
-                message.SessionId = 200;
+                message.SessionId = SessionID;
                 message.Signature = Signature.Return;
                 message.Facility = Facility.ID_CONTROL;
                 message.Code = Code.CHANGE_CONFIG;
@@ -585,7 +585,7 @@ namespace DemoVelviVikCTL04_KT02
             {
 
                 ControllerMessage message = new ControllerMessage();
-                message.SessionId = 200;
+                message.SessionId = SessionID;
                 message.Signature = Signature.Return;
                 message.Facility = Facility.ID_CONTROL;
                 message.Code = Code.CHANGE_CONFIG;
@@ -611,7 +611,7 @@ namespace DemoVelviVikCTL04_KT02
             {
 
                 ControllerMessage message = new ControllerMessage();
-                message.SessionId = 200;
+                message.SessionId = SessionID;
                 message.Signature = Signature.Return;
                 message.Facility = Facility.ID_CONTROL;
                 message.Code = Code.CHANGE_CONFIG;
@@ -637,7 +637,7 @@ namespace DemoVelviVikCTL04_KT02
             {
 
                 ControllerMessage message = new ControllerMessage();
-                message.SessionId = 200;
+                message.SessionId = SessionID;
                 message.Signature = Signature.Return;
                 message.Facility = Facility.ID_CONTROL;
                 message.Code = Code.CHANGE_CONFIG;
@@ -667,7 +667,7 @@ namespace DemoVelviVikCTL04_KT02
         {
 
             ControllerMessage message = new ControllerMessage();
-            message.SessionId = 200;
+            message.SessionId = SessionID;
             message.Facility = Facility.ID_CONTROL;
             message.Code = Code.REQUEST_CONFIG;
             message.Data.Add(3/*0x03*/);
@@ -705,7 +705,7 @@ namespace DemoVelviVikCTL04_KT02
         void RegisterIdentify()
         {
             ControllerMessage message = new ControllerMessage();
-            message.SessionId = 200;
+            message.SessionId = SessionID;
             message.Facility = Facility.ID_CONTROL;
             message.Code = Code.SET_FACTORY_CONFIG;
             message.Data.Add(3/*0x03*/);
@@ -1048,7 +1048,7 @@ namespace DemoVelviVikCTL04_KT02
             MonitoringSocket.aCryptKey = null;
 
             ControllerMessage message = new ControllerMessage();
-            message.SessionId = 200;
+            message.SessionId = SessionID;
             message.Facility = Facility.UDP;
             message.Code = Code.CNFG_STARTS_SESSION;
             message.Data.Clear();
