@@ -140,7 +140,7 @@ namespace DemoVelviVikCTL04_KT02
             List<IPAddress> interfaces = GetNetInterfaces();
             foreach (IPAddress ip in interfaces)
             {
-                List<VelvivikController> controllers = FindTurnstile(IPAddress.Parse(ip.ToString()));
+                List<VelvivikController> controllers = FindTurnstile(ip);
                 if (controllers.Count > 0)
                 {
                     return controllers[0].IP.ToString();
@@ -413,7 +413,6 @@ namespace DemoVelviVikCTL04_KT02
         }
         void SocketMainConnect(object obj)
         {
-            SocketError err = (obj as SocketStatusEventArgs).error;
         }
         void OnSocketMainDisconnect(object sender, SocketStatusEventArgs e)
         {
@@ -592,15 +591,14 @@ namespace DemoVelviVikCTL04_KT02
                 message.Data.Add(reader);
                 message.Data.Add(requestID);         // ID della richiesta
                 message.Data.Add(1);            // permesso
-                Int64 i_card = card;
-                message.Data.Add((byte)(i_card & 0xff));
-                message.Data.Add((byte)((i_card >> 8) & 0xff));
-                message.Data.Add((byte)((i_card >> 16) & 0xff));
-                message.Data.Add((byte)((i_card >> 24) & 0xff));
-                message.Data.Add((byte)((i_card >> 32) & 0xff));
-                message.Data.Add((byte)((i_card >> 40) & 0xff));
-                message.Data.Add((byte)((i_card >> 48) & 0xff));
-                message.Data.Add((byte)((i_card >> 56) & 0xff));
+                message.Data.Add((byte)(card & 0xff));
+                message.Data.Add((byte)((card >> 8) & 0xff));
+                message.Data.Add((byte)((card >> 16) & 0xff));
+                message.Data.Add((byte)((card >> 24) & 0xff));
+                message.Data.Add((byte)((card >> 32) & 0xff));
+                message.Data.Add((byte)((card >> 40) & 0xff));
+                message.Data.Add((byte)((card >> 48) & 0xff));
+                message.Data.Add((byte)((card >> 56) & 0xff));
 
                 VerificationSocket.SendMessage(message);
             }
@@ -644,15 +642,14 @@ namespace DemoVelviVikCTL04_KT02
                 message.Data.Add(reader);
                 message.Data.Add(requestID);         // ID della richiesta
                 message.Data.Add(0);            // permesso
-                Int64 i_card = card;
-                message.Data.Add((byte)(i_card & 0xff));
-                message.Data.Add((byte)((i_card >> 8) & 0xff));
-                message.Data.Add((byte)((i_card >> 16) & 0xff));
-                message.Data.Add((byte)((i_card >> 24) & 0xff));
-                message.Data.Add((byte)((i_card >> 32) & 0xff));
-                message.Data.Add((byte)((i_card >> 40) & 0xff));
-                message.Data.Add((byte)((i_card >> 48) & 0xff));
-                message.Data.Add((byte)((i_card >> 56) & 0xff));
+                message.Data.Add((byte)(card & 0xff));
+                message.Data.Add((byte)((card >> 8) & 0xff));
+                message.Data.Add((byte)((card >> 16) & 0xff));
+                message.Data.Add((byte)((card >> 24) & 0xff));
+                message.Data.Add((byte)((card >> 32) & 0xff));
+                message.Data.Add((byte)((card >> 40) & 0xff));
+                message.Data.Add((byte)((card >> 48) & 0xff));
+                message.Data.Add((byte)((card >> 56) & 0xff));
 
                 VerificationSocket.SendMessage(message);
             }
@@ -1278,8 +1275,6 @@ namespace DemoVelviVikCTL04_KT02
 
                         ParseReceive(data, recv, FSocket.RemoteEndPoint);
 
-                        int port = ((System.Net.IPEndPoint)FSocket.RemoteEndPoint).Port;
-
                         if (FSocket == null)
                             return;
 
@@ -1306,19 +1301,14 @@ namespace DemoVelviVikCTL04_KT02
                     if (FSocket != null) FSocket.Close();
                     connected = false;
                 }
-                catch (ObjectDisposedException ode)
+                catch (ObjectDisposedException)
                 {
-                    {
-                        var msg = ode.Message;
-                        OnDisconnect(System.Net.Sockets.SocketError.Success);
-                    }
+                    OnDisconnect(System.Net.Sockets.SocketError.Success);
                 }
                 catch (Exception e)
                 {
-                    {
-                        OnDisconnect(System.Net.Sockets.SocketError.Success);
-                        System.Diagnostics.Trace.WriteLine(e.Message);
-                    }
+                    OnDisconnect(System.Net.Sockets.SocketError.Success);
+                    System.Diagnostics.Trace.WriteLine(e.Message);
                 }
             }
             catch(Exception)
@@ -1384,18 +1374,16 @@ namespace DemoVelviVikCTL04_KT02
 
         public void SetDateTime(DateTime dt)
         {
-            DateTime dtx = dt;
-
             ControllerMessage message = new ControllerMessage();
             message.Facility = Facility.CONTROL;
             message.Code = Code.CNFG_READERS;
-            message.Data.Add((byte)dtx.Second);
-            message.Data.Add((byte)dtx.Minute);
-            message.Data.Add((byte)dtx.Hour);
-            message.Data.Add((byte)(dtx.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)dtx.DayOfWeek));
-            message.Data.Add((byte)dtx.Day);
-            message.Data.Add((byte)dtx.Month);
-            message.Data.Add((byte)(dtx.Year % 100));
+            message.Data.Add((byte)dt.Second);
+            message.Data.Add((byte)dt.Minute);
+            message.Data.Add((byte)dt.Hour);
+            message.Data.Add((byte)(dt.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)dt.DayOfWeek));
+            message.Data.Add((byte)dt.Day);
+            message.Data.Add((byte)dt.Month);
+            message.Data.Add((byte)(dt.Year % 100));
             SendMessageToController(message);
         }
 
@@ -1423,13 +1411,12 @@ namespace DemoVelviVikCTL04_KT02
         public List<VelvivikController> FindTurnstile(IPAddress NetInterface)
         {
             List<VelvivikController> controllers = new List<VelvivikController>();
-            IPAddress itemIP = NetInterface;
             Configurator.OnFinded callBack = delegate(VelvivikController VelvivikCtrl)
             {
                 controllers.Add(VelvivikCtrl);
             };
 
-            Configurator.Find(VelvivikControllerType.VelvivikCTL04AccessCtrl, itemIP, callBack, true);
+            Configurator.Find(VelvivikControllerType.VelvivikCTL04AccessCtrl, NetInterface, callBack, true);
 
             return controllers;
         }

@@ -53,7 +53,6 @@ namespace DemoVelviVikCTL04_KT02 {
         /// <param name="ABuffer">Буфер</param>
         public void Read(Byte[] ABuffer) {
             try {
-                IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, RemoteEndPoint.Port);
                 FSocket.Receive(ABuffer);
             } catch (SocketException e) {
                 if (e.SocketErrorCode == SocketError.TimedOut) {

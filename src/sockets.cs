@@ -702,9 +702,6 @@ namespace DemoVelviVikCTL04_KT02
 
             sessionId = ((byte)(facility) << 8) + (byte)(code) ^ DataSize;
 
-            DataSize = 0;
-
-
             DataSize = (buff[7] << 8) + (buff[6]);
 
             if (buff.Length < 8 + DataSize)
@@ -1000,9 +997,8 @@ namespace DemoVelviVikCTL04_KT02
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string EX = ex.Message;
             }
 
         }

@@ -196,8 +196,6 @@ namespace DemoVelviVikCTL04_KT02 {
                             return;
                         }
 
-                        int PortNumber = ((IPEndPoint)FSocket.RemoteEndPoint).Port;
-
                         FSocket.BeginReceive(buffer, 0, BUFFER_SIZE, SocketFlags.None, ReadCallback, FSocket);
                     } else {
                         FSocket.Shutdown(SocketShutdown.Both);
@@ -213,9 +211,7 @@ namespace DemoVelviVikCTL04_KT02 {
                     if (FSocket != null) { FSocket.Close(); }
 
                     FSocket = null;
-                } catch (ObjectDisposedException ex) {
-                    string Mes = ex.Message;
-
+                } catch (ObjectDisposedException) {
                     OnDisconnect(SocketError.Success);
 
                     FSocket = null;
@@ -321,7 +317,6 @@ namespace DemoVelviVikCTL04_KT02 {
                     }
                 } catch (Exception ex) {
                     Trace.Write(ex.Message);
-                    string Mes = ex.Message;
                     _ReceivedMessageData.Clear();
                     return;
                 }
