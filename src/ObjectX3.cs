@@ -667,7 +667,7 @@ namespace DemoVelviVikCTL04_KT02
             message.SessionId = SessionID;
             message.Facility = Facility.ID_CONTROL;
             message.Code = Code.REQUEST_CONFIG;
-            message.Data.Add(3/*0x03*/);
+            message.Data.Add(3);
             message.Data.Add(0);
             message.Data.Add(192);
             message.Data.Add(255);
@@ -705,7 +705,7 @@ namespace DemoVelviVikCTL04_KT02
             message.SessionId = SessionID;
             message.Facility = Facility.ID_CONTROL;
             message.Code = Code.SET_FACTORY_CONFIG;
-            message.Data.Add(3/*0x03*/);
+            message.Data.Add(3);
             message.Data.Add(0);
             message.Data.Add(0);
             message.Data.Add(15);
@@ -1050,8 +1050,6 @@ namespace DemoVelviVikCTL04_KT02
             message.Code = Code.CNFG_STARTS_SESSION;
             message.Data.Clear();
 
-            message.Data.Clear();
-
             DateTime dt = DateTime.Now;
             message.Data.Add((byte)dt.Second);
             message.Data.Add((byte)dt.Minute);
@@ -1065,11 +1063,11 @@ namespace DemoVelviVikCTL04_KT02
             string year = dt.Year.ToString().Substring(2);
             message.Data.Add(Convert.ToByte(year));
             for (int i = 0; i < 31; i++) message.Data.Add(0);
-            message.Data.Add((byte)0/*0x00*/);
-            message.Data.Add((byte)0/*0x00*/);
-            message.Data.Add((byte)0/*0x00*/);
-            message.Data.Add((byte)1/*0x01*/);
-            for (int i = 0; i < (3 + 19); i++) message.Data.Add(0/*0x00*/);
+            message.Data.Add(0);
+            message.Data.Add(0);
+            message.Data.Add(0);
+            message.Data.Add(1);
+            for (int i = 0; i < (3 + 19); i++) message.Data.Add(0);
 
 
             SendMessageToController(message);
@@ -1632,7 +1630,7 @@ namespace DemoVelviVikCTL04_KT02
             message.Code = Code.SET_FACTORY_CONFIG;
             message.Data.Add(relay);
             message.Data.Add(1);
-            message.Data.Add((byte)time);
+            message.Data.Add(time);
 
             SendMessageToController(message);
         }

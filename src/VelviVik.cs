@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Net.NetworkInformation;
-using DemoVelviVikCTL04_KT02;
 
 namespace DemoVelviVikCTL04_KT02
 {

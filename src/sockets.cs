@@ -458,7 +458,7 @@ namespace DemoVelviVikCTL04_KT02
 
                         for (int i = 0; i <= data.Count - 1; i++)
                         {
-                            aesbuff[i] = (byte)data[i];
+                            aesbuff[i] = data[i];
                         }
                         csEncryptData.Write(aesbuff, 0, aesbuff.Length);
 
@@ -498,7 +498,7 @@ namespace DemoVelviVikCTL04_KT02
                 }
                 for (int i = 0; i <= size - 1; i++)
                 {
-                    buffer[i + buff.Length] = (byte)(data[i]);
+                    buffer[i + buff.Length] = data[i];
                 }
                 return buffer;
             }
