@@ -125,11 +125,11 @@ namespace DemoVelviVikCTL04_KT02
             String strverso = Indication.verso;
             String strip = Indication.ip;
 
-            String ret1 = "[D]:" + strcard + " [S]:" + strseriale + " [V]:" +
+            String info = "[D]:" + strcard + " [S]:" + strseriale + " [V]:" +
                 strverso + " [R]:" + strreader + " [I]:" + strip;
 
-            identificationList.Add(ret1);
-            Logger(ret1);
+            identificationList.Add(info);
+            Logger(info);
         }
 
         public bool enableAutoVerification = true;
@@ -470,7 +470,6 @@ namespace DemoVelviVikCTL04_KT02
             i.lettore1As = this.lettore1As;
             i.lettore2As = this.lettore2As;
             i.lettore = IdentityInfo.indication.reader.ToString();
-            i.nometornello = this.nometornello;
             if (i.reader == 1)
             {
                 i.verso = lettore1As;
@@ -504,7 +503,6 @@ namespace DemoVelviVikCTL04_KT02
             VerifyInfo.verification.nometornello = this.nometornello;
             VerifyInfo.verification.lettore1As = this.lettore1As;
             VerifyInfo.verification.lettore2As = this.lettore2As;
-            VerifyInfo.verification.nometornello = this.nometornello;
             if (VerifyInfo.verification.reader == 1)
             {
                 VerifyInfo.verification.verso = lettore1As;

@@ -383,7 +383,7 @@ namespace DemoVelviVikCTL04_KT02 {
                 where WriteT : ProtocolUDP.Serv_REQUEST_CONFIG, new() {
 
                 if (ASock == null)
-                    throw new ArgumentNullException("t");
+                    throw new ArgumentNullException("ASock");
 
                 WriteT LServ_REQUEST_CONFIG = new WriteT();
 
