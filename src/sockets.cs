@@ -846,48 +846,27 @@ namespace DemoVelviVikCTL04_KT02
                 int second, minute, hour, day, month, year;
                 bool Alarm;
 
-                int data_low;
-                int data_half;
+                int mask;
+                int code;
                 DateTime date;
 
-                int buffP;
+                int fullcode;
                 if (OldParsing)
                 {
-                    second = (buff[0 + 0] >> 2) & 0x3F;
-                    int buffm = buff[0 + 0] & 0x03;
-                    int buffM = ((buffm) << 4) + (((buff[0 + 1]) >> 4) & 0x0F);
-                    minute = buffM;
+                    second = (buff[0] >> 2) & 0x3F;
+                    minute = ((buff[0] & 0x03) << 4) + ((buff[1] >> 4) & 0x0F);
+                    hour = ((buff[1] & 0x0F) << 1) + ((buff[2] & 0x80) >> 7);
+                    day = (buff[2] & 0x7C) >> 2;
+                    month = ((buff[2] & 0x03) << 2) + ((buff[3] & 0xC0) >> 6);
+                    year = 2000 + ((buff[3] & 0x3F) << 1) + ((buff[4] >> 7) & 0x01);
 
-                    int buffn = buff[0 + 1] & 0x0F;
-                    int buffHn = 0x0 + ((buff[0 + 2] & 0x80) >> 7);
-                    int buffH = (buffn << 1) + buffHn;
-                    hour = buffH;
-
-
-                    int buff2D = (buff[0 + 2] & 0x7C) >> 2;
-                    day = buff2D;
-
-                    int buffM2 = (buff[0 + 2] & 0x03);
-                    int buffM1 = (buff[0 + 3] & 0xC0) >> 6;
-                    int buffM3 = (buffM2 << 2) + buffM1;
-                    month = buffM3;
-
-
-                    int buffY1 = (buff[0 + 3]) & 0x3F;
-
-                    int buffY = (buff[0 + 4]) & 0x80;
-                    int buffY2 = (buffY >> 7) & 0x01;
-                    int buffD2 = buffY1 << 1;
-                    buffD2 = buffD2 + buffY2;
-                    year = 2000 + buffD2;
-
-                    Alarm = ((buff[0 + 4] >> 6) & 0x01) == 1; // Alarm
+                    Alarm = ((buff[4] >> 6) & 0x01) == 1; // Alarm
 
                     date = new DateTime(year, month, day, hour, minute, second);
 
 
-                    data_half = buff[0 + 5];//Code 
-                    data_low = buff[0 + 4] & 0x3F; //MSK 
+                    code = buff[5];
+                    mask = buff[4] & 0x3F;
 
                     byte[] data = new byte[10];
                     for (int i = 0; i < 10; i++)
@@ -895,29 +874,29 @@ namespace DemoVelviVikCTL04_KT02
                         data[i] = buff[6 + i];
                     }
 
-                    buffP = data_half + (data_low << 8);
+                    fullcode = code + (mask << 8);
 
                     JournalMessageRecord rec = null;
-                    if (EventList.ContainsKey(buffP))
+                    if (EventList.ContainsKey(fullcode))
                     {
-                        rec = EventList[buffP];
+                        rec = EventList[fullcode];
                     }
                     JournalMessage msg = null;
                     int MessageLength = 0;
                     if (rec == null)
                     {
-                        msg = new JournalMessage(date, Alarm, data_low, data_half, VelvivikHelper.ByteArrayToStringInHex(data), data, MessageLength);
+                        msg = new JournalMessage(date, Alarm, mask, code, VelvivikHelper.ByteArrayToStringInHex(data), data, MessageLength);
                     }
                     else
                     {
-                        msg = new JournalMessage(date, Alarm, data_low, data_half, JournalRecordToString(rec, data), data, MessageLength);
+                        msg = new JournalMessage(date, Alarm, mask, code, JournalRecordToString(rec, data), data, MessageLength);
                     }
                     msg.ip = (endpoint as IPEndPoint).Address.ToString();
                     if (buff.Length == 16)
                     {
                         msg.seriale = buff[15].ToString("X2") + buff[14].ToString("X2") + buff[13].ToString("X2") + buff[12].ToString("X2") + buff[11].ToString("X2") + buff[10].ToString("X2") + buff[9].ToString("X2") + buff[8].ToString("X2");
                     }
-                    if (buff[0 + 7] == 0x40)
+                    if (buff[7] == 0x40)
                     {
                         msg.lettore = "1";
                     }
@@ -933,7 +912,7 @@ namespace DemoVelviVikCTL04_KT02
                 }
                 else
                 {
-                    CatACPM = (buff[0 + 0] >> 6) & 0x03;
+                    CatACPM = (buff[0] >> 6) & 0x03;
 
                     second = (buff[2] >> 2) & 0x3f; // Second
 
@@ -951,8 +930,8 @@ namespace DemoVelviVikCTL04_KT02
 
                     date = new DateTime(year, month, day, hour, minute, second);
 
-                    data_half = buff[0 + 1];//Code 
-                    data_low = buff[0 + 0] & 0x3F; //MSK 
+                    code = buff[1];
+                    mask = buff[0] & 0x3F;
 
                     byte[] data = new byte[10];
                     for (int i = 0; i < 10; i++)
@@ -960,28 +939,28 @@ namespace DemoVelviVikCTL04_KT02
                         data[i] = buff[6 + i];
                     }
 
-                    buffP = data_half + (data_low << 8);
+                    fullcode = code + (mask << 8);
 
                     JournalMessageRecord rec = null;
-                    if (EventList.ContainsKey(buffP))
+                    if (EventList.ContainsKey(fullcode))
                     {
-                        rec = EventList[buffP];
+                        rec = EventList[fullcode];
                     }
                     JournalMessage msg = null;
                     if (rec == null)
                     {
-                        msg = new JournalMessage(date, Alarm, data_low, data_half, VelvivikHelper.ByteArrayToStringInHex(data), data, CatACPM);
+                        msg = new JournalMessage(date, Alarm, mask, code, VelvivikHelper.ByteArrayToStringInHex(data), data, CatACPM);
                     }
                     else
                     {
-                        msg = new JournalMessage(date, Alarm, data_low, data_half, JournalRecordToString(rec, data), data, CatACPM);
+                        msg = new JournalMessage(date, Alarm, mask, code, JournalRecordToString(rec, data), data, CatACPM);
                     }
                     msg.ip = (endpoint as IPEndPoint).Address.ToString();
                     if (buff.Length == 16)
                     {
                         msg.seriale = buff[15].ToString("X2") + buff[14].ToString("X2") + buff[13].ToString("X2") + buff[12].ToString("X2") + buff[11].ToString("X2") + buff[10].ToString("X2") + buff[9].ToString("X2") + buff[8].ToString("X2");
                     }
-                    if (buff[0 + 7] == 0x40)
+                    if (buff[7] == 0x40)
                     {
                         msg.lettore = "1";
                     }
